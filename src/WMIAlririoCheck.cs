@@ -277,7 +277,7 @@ namespace WMIAlririoCheck
                         // Only the instance whose lower-cased path ends with this ACPI device name
                         // is queried. The first such match decides the value, and the loop then
                         // stops.
-                        if (device.Path.ToString().ToLower(CultureInfo.InvariantCulture).EndsWith("\"acpi\\\\pnp0c14\\\\APGe_0\""))
+                        if (device.Path.ToString().ToLower(CultureInfo.InvariantCulture).EndsWith("\"acpi\\\\pnp0c14\\\\apge_0\""))
                         {
                             ManagementBaseObject ret_Object = null;
                             ret_Object = device.InvokeMethod("GetBatteryButtonStatus", null, null);

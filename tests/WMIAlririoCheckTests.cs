@@ -92,6 +92,20 @@ namespace WMIAlririoCheck.Tests
         }
 
         [Theory]
+        [InlineData(@"ACPI\PNP0C14\APGe_0", "65536", 0)]
+        [InlineData(@"ACPI\PNP0C14\APGe_0", "1", 1)]
+        [InlineData(@"ACPI\PNP0C14\APGe_1", "65536", 1)]
+        public void ChecksTheBatteryButton(string instanceName, string uStatus, int batteryButtonSupported)
+        {
+            string device = $@"<instance namespace=""root\wmi"" class=""ECDeviceControl""><property name=""InstanceName"" key=""true"">{instanceName}</property>"
+                + $@"<method name=""GetBatteryButtonStatus""><property name=""uStatus"">{uStatus}</property></method></instance>";
+            using (RegistryKey key = Run(device))
+            {
+                Assert.Equal(batteryButtonSupported, key.GetValue("BatteryButtonSupported"));
+            }
+        }
+
+        [Theory]
         [InlineData("Iconia Tab W50", 1)]
         [InlineData("Aspire 5750", 0)]
         public void RecordsTheModel(string model, int tablet)
