@@ -253,7 +253,9 @@ namespace WMIAlririoCheck
                             tmpKey.SetValue("Model Name", modelName);
                         }
                     }
+                    mosCS.Dispose();
                 }
+                tmpKey.Close();
             }
             catch
             {
