@@ -235,8 +235,7 @@ namespace WMIAlririoCheck
                     {
                         if (wmi["Model"] != null)
                         {
-                            string modelName = "";
-                            modelName = wmi["Model"].ToString().ToLower(CultureInfo.InvariantCulture);
+                            string modelName = wmi["Model"].ToString().ToLower(CultureInfo.InvariantCulture);
                             // Substring match on the lower-cased model. Only this model sets
                             // Tablet to 1, and anything else sets 0.
                             if (modelName.IndexOf("iconia tab w50") >= 0)
@@ -281,8 +280,7 @@ namespace WMIAlririoCheck
                         // stops.
                         if (device.Path.ToString().ToLower(CultureInfo.InvariantCulture).EndsWith("\"acpi\\\\pnp0c14\\\\apge_0\""))
                         {
-                            ManagementBaseObject ret_Object = null;
-                            ret_Object = device.InvokeMethod("GetBatteryButtonStatus", null, null);
+                            ManagementBaseObject ret_Object = device.InvokeMethod("GetBatteryButtonStatus", null, null);
                             // The upper 16 bits of uStatus decide support. For example, 0x00010000
                             // >> 16 = 1 writes 0 (not supported), while 0x00000001 >> 16 = 0 keeps
                             // 1.
