@@ -339,8 +339,8 @@ namespace WMIAlririoCheck
         }
 
         /// <summary>
-        /// Marks completion with Alririo_CheckDone-style value "AlririoCheckDone" = 1, written only
-        /// if the key can be opened.
+        /// Marks completion with the value "AlririoCheckDone" = 1, written only if the key can be
+        /// opened.
         /// </summary>
         static void Finish()
         {
